@@ -14,10 +14,12 @@ if (args.Length > 1) game.serverIP = args[1];
 if (args.Length > 2) game.port = int.Parse(args[2]);
 
 string shown = null;
-for (var frame = 0; frame < 3000 && !game.IsInitialized && game.state != GameStart.State.Error; frame++)
+for (var frame = 0; frame < 3000; frame++)
 {
+    var done = game.IsInitialized || game.state == GameStart.State.Error;
     Host.Frame();
     if (label.text != shown) Console.WriteLine(shown = label.text);
+    if (done) break;
     Thread.Sleep(10);
 }
 Host.Pause(true);

@@ -156,6 +156,7 @@ public class GameStart : SingletonMB<GameStart>
         {
             state = State.Wait;
             Versions.Load();
+            Utility.downloadURL = $"http://{serverIP}:{port}/";
             Check();
         }
         else
