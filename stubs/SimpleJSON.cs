@@ -6,7 +6,7 @@ namespace SimpleJSON
     public class JSONNode
     {
         internal JsonElement element;
-        public string Value => element.ValueKind == JsonValueKind.String ? element.GetString() : element.GetRawText();
+        public string Value => element.ToString();
     }
 
     public class JSONArray : JSONNode

@@ -9,7 +9,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// What the scene holds and the example makes: Canvas with the label, Dialogue, GameStart; its own update folder.
+// The scene, as the example makes it, with its own update folder.
 sealed class Scene : IDisposable
 {
     public readonly GameObject canvas = new GameObject("Canvas"), dialogue = new GameObject("Dialogue"), root = new GameObject("GameStart");

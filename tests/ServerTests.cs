@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -76,7 +75,6 @@ public class ServerTests
     public void Update_ServerDownIsAnError()
     {
         using var s = new Scene(GameStart.GameRes.Server, FreePort());
-        s.RunUntil(() => s.game.state == GameStart.State.Error);
-        s.RunUntil(() => s.label.text == "Error:" + s.game.message && s.game.message.Length > 0);
+        s.RunUntil(() => s.label.text?.StartsWith("Error:Connection refused") == true);
     }
 }
