@@ -109,7 +109,7 @@ namespace Plugins.XAsset
         {
             if (isDone || task == null) return;
             progress = received;
-            if (task.IsFaulted) { Debug.LogError($"{url}: {task.Exception.InnerException.Message}"); task = null; }
+            if (task.IsFaulted) { Debug.LogError($"{url}: {task.Exception.InnerException.Message}"); task = null; return; }
             if (!task.IsCompletedSuccessfully) return;
             Directory.CreateDirectory(Path.GetDirectoryName(savePath));
             File.WriteAllBytes(savePath, task.Result);
