@@ -42,6 +42,8 @@ public class UiTests
         Assert.Equal(1, go.transform.childCount);
         hints.Add();
         Assert.True(last.activeSelf);
+        Host.Frame(1f);
+        Assert.Equal(0, go.transform.childCount);
         Object.Destroy(go);
     }
 
