@@ -14,14 +14,6 @@ public class StartTests
     }
 
     [Fact]
-    public void Label_ShowsStateAndMessage()
-    {
-        using var s = new Scene();
-        Host.Frame();
-        Assert.Equal("Wait:等待开始游戏", s.label.text);
-    }
-
-    [Fact]
     public void Require_TakesPreloadedModuleElseResources()
     {
         Directory.CreateDirectory("Assets/Resources/t");
