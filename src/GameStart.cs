@@ -123,6 +123,8 @@ public class GameStart : SingletonMB<GameStart>
                 Assets.Load(res+"Data/Require.json", typeof(UnityEngine.Object)).completed += (Asset a) => {
                     TextAsset json = Instantiate(a.asset) as TextAsset;
                     JSONArray arr = JSON.Parse(json.text) as JSONArray;
+                    a.Release();
+                    Destroy(json);
                     int fileLenght = arr.Count;
                     for(int i = 0; i<arr.Count;i++)
                     {
@@ -137,6 +139,8 @@ public class GameStart : SingletonMB<GameStart>
                         {
                             TextAsset t = Instantiate(b.asset) as TextAsset;
                             luaRequires.Add(arr[j].Value, t.bytes);
+                            b.Release();
+                            Destroy(t);
 
                             fileLenght--;
                             if (fileLenght == 0)
@@ -227,6 +231,7 @@ public class GameStart : SingletonMB<GameStart>
 
                     if (asset.error != null)
                     {
+                        asset.Release();
                         LoadVersions(string.Empty);
                     }
                     else
@@ -357,10 +362,12 @@ public class GameStart : SingletonMB<GameStart>
         {
             if (asset.error != null)
             {
+                asset.Release();
                 OnError(asset.error);
                 return;
             }
             LoadText2Map(asset.text, ref _serverVersions);
+            asset.Release();
             foreach (var pair in _serverVersions)
             {
                 string version;
