@@ -40,7 +40,7 @@ public class GameStart : SingletonMB<GameStart>
     [SerializeField]
     string versionsTxt = "versions.txt";
     //改变资源释放目录，不在工程里，随时带走和更新。
-    string res = $"Assets\\Res\\";
+    string res = "Assets\\Res\\";
     Dictionary<string, byte[]> luaRequires = new Dictionary<string, byte[]>();
     public Action completed;
     public Action resLoaded;
@@ -57,7 +57,7 @@ public class GameStart : SingletonMB<GameStart>
     public Transform UIMain;
     void Initialize()
     {
-        scale = 1.7777778f / ((float)Screen.height / (float)Screen.width);
+        scale = 1.7777778f / ((float)Screen.height / Screen.width);
         luaEnv = new LuaEnv();
         //添加Lua代码加载器
         luaEnv.AddLoader(CustomLoaderMethod);
@@ -340,7 +340,7 @@ public class GameStart : SingletonMB<GameStart>
         else
         {
             if (completed != null) completed();
-            message = $"nothing to update.";
+            message = "nothing to update.";
             state = State.Completed;
         }
     }
